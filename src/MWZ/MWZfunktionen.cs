@@ -82,10 +82,10 @@ namespace MWZ
 			USB.Close();
 
 			// A short or missing reply leaves all ref outputs unchanged. It then returns the Open
-			// code, which is 0 when the device opened but did not answer.
+			// code, or -1 when the device opened but did not answer.
 			if (data.Length != 12 )
 			{
-				return fehler;
+				return fehler != 0 ? fehler : -1;
 			}
 
 			datauminter = data.Substring(0, 4);
@@ -371,10 +371,14 @@ namespace MWZ
             {
                 USB.Send(data);
             }
+			else
+			{
+				USB.Close();
+				return -1;
+			}
 
             USB.Close();
 
-            // Always returns 0, even when the device could not be opened.
             return 0;
         }//einstellungenSchreiben()
 

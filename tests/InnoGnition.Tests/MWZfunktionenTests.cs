@@ -72,6 +72,7 @@ namespace InnoGnition.Tests
 		public void EinstellungenKommenNachDemSchreibenZurueck()
 		{
 			MWZfunktionen mwz = new MWZfunktionen();
+			Assert.Equal(-1, mwz.einstellungenSchreiben());
 			Directory.CreateDirectory(einheit);
 			mwz.zuendOut1 = false;
 			mwz.zuendOut3 = true;
