@@ -307,19 +307,19 @@ namespace MWZ
         public int einstellungenSchreiben()
         {
             string data = "";
-            byte byteCount = 0;
+            byte zuendOutBits = 0;
 
             if(zuendOut1)
 			{
-				byteCount |= 0x01;
+				zuendOutBits |= 0x01;
 			}
             if (zuendOut2)
             {
-                byteCount |= 0x02;
+                zuendOutBits |= 0x02;
             }
 			if (zuendOut3)
 			{
-				byteCount |= 0x04;
+				zuendOutBits |= 0x04;
 			}
 
             // 40 hex characters after ":W". The field order and widths must match
@@ -327,7 +327,7 @@ namespace MWZ
             // to 65535.
             data = ":W" +
                 //0 	Inverse Zündung
-                byteCount.ToString("X2") +
+                zuendOutBits.ToString("X2") +
 
                 //1		Zündtimeout
                 zuendTimeout.ToString("X4")		 +
@@ -406,9 +406,9 @@ namespace MWZ
 
 			// The first field is parsed as decimal here, while the writer emits it as hex. Both
 			// agree for the values 0..7 that the three bits produce.
-			byte byteCount = Convert.ToByte(data.Substring(0, 2));
+			byte zuendOutBits = Convert.ToByte(data.Substring(0, 2));
 
-            if((byteCount&0x01) != 0)
+            if((zuendOutBits&0x01) != 0)
             {
                 zuendOut1 = true;
             }
@@ -417,7 +417,7 @@ namespace MWZ
 				zuendOut1 = false;
 			}
 
-            if ((byteCount & 0x02) != 0)
+            if ((zuendOutBits & 0x02) != 0)
             {
                 zuendOut2 = true;
             }
@@ -426,7 +426,7 @@ namespace MWZ
 				zuendOut2 = false;
 			}
 
-            if ((byteCount & 0x04) != 0)
+            if ((zuendOutBits & 0x04) != 0)
             {
                 zuendOut3 = true;
             }
