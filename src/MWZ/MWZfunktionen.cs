@@ -111,11 +111,11 @@ namespace MWZ
             wert	= Convert.ToInt32(datawinkel ,16 ) * 180;
             // 0 maps to 180 degrees and 0xFFFF maps to 0 degrees. For example 0x8000 gives about
             // 90.
-            winkel = 180 - (wert / (decimal)65535);
+            winkel = 180 - (wert / 65535);
 
 			u		= Convert.ToInt32(datauin, 16 );
 			// The raw byte divided by 11.8 gives the voltage: 0x8D = 141 gives about 11.9.
-			uin		= u / (decimal )11.8;
+			uin		= u / 11.8M;
 
 			p		= Convert.ToInt32(datadruck, 16);
 			p *= (-500);
