@@ -93,16 +93,13 @@ namespace MWZ
 		{
 			int countdata;
 			uint countBuffer = 0;
-			string data;
 
-			//generate data from value
-			data = Sendedaten;
 			// The string length is passed as the byte count, so the frames are expected to hold
 			// single-byte ASCII characters only.
-			countdata = data.Length;
+			countdata = Sendedaten.Length;
 
 			//data send
-			if (myFtdiDevice.Write(data, countdata, ref countBuffer) != FTDI.FT_STATUS.FT_OK)
+			if (myFtdiDevice.Write(Sendedaten, countdata, ref countBuffer) != FTDI.FT_STATUS.FT_OK)
 			{
 				return -1;
 			}
